@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Workflow.ComponentModel;
 using System.Workflow.ComponentModel.Compiler;
-using System.Workflow.ComponentModel.Serialization;
-using System.Workflow.ComponentModel.Design;
 using System.Collections;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Workflow;
@@ -72,7 +70,8 @@ namespace PrintingActivities
         /// <summary>
         /// Outside a request SPServiceContext.Current is null, as in a timer or workflow host, so
         /// the context is taken from the site that holds the document. DocumentUrl must already be
-        /// set at this point.
+        /// set at this point: the printing activity sets its own, and its scan hands it to each
+        /// options activity before that one fetches default options.
         /// </summary>
         private PrintingServiceClient InitPrintingServiceClient()
         {
@@ -190,7 +189,8 @@ namespace PrintingActivities
         /// Walks from the parent of the running activity up to the root and visits every enabled
         /// printing activity at each level, the running activity included. Each one validates and
         /// then edits the same shared options, so later siblings override earlier ones. Any
-        /// validation failure stops the print.
+        /// validation failure stops the print. Each one gets this activity's DocumentUrl, through
+        /// which it fetches default options.
         /// </summary>
         protected void ScanForPrintingOptions()
         {
@@ -205,6 +205,7 @@ namespace PrintingActivities
                         ULS.Information(ULS.LogCategory.Monitoring, string.Format("Validating arguments for {0}.", name));
                         pab.ValidateArguments();
                         ULS.Information(ULS.LogCategory.Monitoring, string.Format("Initialize print options for {0}.", name));
+                        pab.DocumentUrl = DocumentUrl;
                         pab.InitPrintOptions(ref PrintingOptions);
                     }
                 }

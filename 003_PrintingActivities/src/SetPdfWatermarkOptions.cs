@@ -11,8 +11,6 @@ using Microsoft.SharePoint;
 using PrintingServiceApplication;
 using System.Linq;
 using System.Workflow.ComponentModel.Compiler;
-using System.Workflow.ComponentModel.Serialization;
-using System.Workflow.ComponentModel.Design;
 using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WorkflowActions;
 

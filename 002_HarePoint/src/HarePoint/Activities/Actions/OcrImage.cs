@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WorkflowActions;
-using System.Workflow.ComponentModel.Serialization;
 using System.Diagnostics;
 using System.IO;
 using FreeImageAPI;

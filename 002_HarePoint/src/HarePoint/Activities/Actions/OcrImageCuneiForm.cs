@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WorkflowActions;
-using System.Workflow.ComponentModel.Serialization;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
