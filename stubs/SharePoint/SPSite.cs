@@ -148,3 +148,18 @@ namespace Microsoft.SharePoint
         public SPTimeZone TimeZone { get; }
     }
 }
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static class SPUtility
+    {
+        /// <summary>
+        /// The setup folder, here the folder that this stand-in was installed into, which holds
+        /// Microsoft.Exchange.WebServices.dll beside it.
+        /// </summary>
+        public static string GetGenericSetupPath(string strSubdir)
+        {
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(typeof(SPUtility).Assembly.CodeBase).LocalPath), strSubdir);
+        }
+    }
+}

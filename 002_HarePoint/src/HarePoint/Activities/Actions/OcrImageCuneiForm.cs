@@ -15,6 +15,7 @@ using System.IO;
 using System.Text;
 using System.ServiceModel;
 using HarePoint.Activities.Shared;
+using FenmeBex.Activities.Shared;
 using System.Security.Principal;
 using System.Threading;
 using System.Xml;

@@ -68,7 +68,7 @@ namespace HarePoint.Activities.Shared
                 {
                     var tempCurrentUser = rootWeb.SiteUsers[user.LoginName];
 
-                    return tempCurrentUser.RegionalSettings.TimeZone ?? rootWeb.RegionalSettings.TimeZone;
+                    return tempCurrentUser.RegionalSettings?.TimeZone ?? rootWeb.RegionalSettings.TimeZone;
                 }
             }
         }
@@ -256,6 +256,7 @@ namespace HarePoint.Activities.Shared
             }
             else
             {
+                ValidateExchangeUrl(this.Url);
                 service.Url = new Uri(this.Url);
             }
 

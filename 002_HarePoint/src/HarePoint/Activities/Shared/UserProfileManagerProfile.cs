@@ -56,6 +56,7 @@ namespace HarePoint.Activities.Shared
 					{
 						// Reached only when neither the internal name nor any display name
 						// matched.
+						DumpPropertyNames(profile.UserProfile);
 						throw new NoPropertyException(string.Format("Property {0} is not available.", propertyName));
 					}
 				}
