@@ -18,11 +18,18 @@ namespace Example
 {
     public static partial class Program
     {
-        /// <summary>Puts a file into the stand-in site and returns its URL there.</summary>
+        /// <summary>
+        /// Puts a file into the stand-in site and returns its URL there; a file that is missing
+        /// here is missing there too.
+        /// </summary>
         private static string Upload(string file)
         {
             Directory.CreateDirectory(SPSite.Folder);
-            File.Copy(file, Path.Combine(SPSite.Folder, Path.GetFileName(file)), true);
+            string target = Path.Combine(SPSite.Folder, Path.GetFileName(file));
+            if (File.Exists(file))
+                File.Copy(file, target, true);
+            else
+                File.Delete(target);
             return SPWeb.SiteUrl + "/" + Uri.EscapeDataString(Path.GetFileName(file));
         }
 

@@ -43,6 +43,10 @@ namespace Example
                     case "license": License(words[0], words[1]); break;
                     case "print": Print(words[0], options); break;
                     case "activate": Activate(words[0], words.Count > 1 ? words[1] : "web"); break;
+                    case "ocr-tiff": OcrTiff(words[0]); break;
+                    case "ocr": Ocr(words[0], words.Count > 1 ? int.Parse(words[1]) : 0); break;
+                    case "meeting": Meeting(words, options); break;
+                    case "profile": Profile(words[0], words[1], words[2], words.Count > 3 ? words[3] : null); break;
                     default: Console.WriteLine("Unknown command: " + args[0]); return 2;
                 }
                 return 0;

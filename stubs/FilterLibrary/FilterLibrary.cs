@@ -10,7 +10,13 @@ namespace FilterLibrary
     {
         public void GetTextFromDocument(string path, ref StringBuilder text)
         {
-            var start = new ProcessStartInfo("tesseract", "\"" + path + "\" stdout")
+            text.Append(Tesseract(path, string.Empty));
+        }
+
+        /// <summary>The text that tesseract reads from the image, with its options.</summary>
+        internal static string Tesseract(string path, string options)
+        {
+            var start = new ProcessStartInfo("tesseract", "\"" + path + "\" stdout " + options)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -22,8 +28,8 @@ namespace FilterLibrary
                 string errors = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0)
-                    throw new InvalidOperationException("The filter cannot read " + path + ": " + errors.Trim());
-                text.Append(output);
+                    throw new InvalidOperationException("Cannot read " + path + ": " + errors.Trim());
+                return output;
             }
         }
     }

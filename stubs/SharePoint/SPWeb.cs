@@ -1,5 +1,5 @@
 // Stand-in for the SharePoint server object model: the web, its users and its User Information
-// List. The web's time zone is the setting SHAREPOINT_TIME_ZONE (UTC when unset).
+// List. The web's time zone is the setting SHAREPOINT_TIME_ZONE (Etc/UTC when unset).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint
 
         public SPRegionalSettings RegionalSettings
         {
-            get { return new SPRegionalSettings(new SPTimeZone(Environment.GetEnvironmentVariable("SHAREPOINT_TIME_ZONE") ?? "UTC")); }
+            get { return new SPRegionalSettings(new SPTimeZone(Environment.GetEnvironmentVariable("SHAREPOINT_TIME_ZONE") ?? "Etc/UTC")); }
         }
 
         public SPUserCollection SiteUsers { get { return new SPUserCollection(Users); } }
@@ -144,16 +144,16 @@ namespace Microsoft.SharePoint
 
         public SPFieldCollection Fields { get; } = new SPFieldCollection();
 
-        /// <summary>By the field's title or internal name.</summary>
+        /// <summary>By the field's title.</summary>
         public object this[string fieldName]
         {
             get
             {
                 object value;
-                _values.TryGetValue(Fields.GetField(fieldName).InternalName, out value);
+                _values.TryGetValue(Fields[fieldName].InternalName, out value);
                 return value;
             }
-            set { _values[Fields.GetField(fieldName).InternalName] = value; }
+            set { _values[Fields[fieldName].InternalName] = value; }
         }
 
         public string GetFormattedValue(string fieldName)
