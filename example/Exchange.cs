@@ -20,7 +20,7 @@ namespace Example
         private static T InExchangeDomain<T>()
         {
             if (_exchangeDomain == null)
-                _exchangeDomain = AppDomain.CreateDomain("exchange", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(Program).Assembly.Location) });
+                _exchangeDomain = AppDomain.CreateDomain("exchange", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath) });
             return (T)_exchangeDomain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
 

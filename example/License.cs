@@ -14,7 +14,7 @@ namespace Example
         {
             var a = (LicenseType)Enum.Parse(typeof(LicenseType), first);
             var b = (LicenseType)Enum.Parse(typeof(LicenseType), second);
-            AppDomain domain = AppDomain.CreateDomain("license", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(LicenseChecker).Assembly.Location) });
+            AppDomain domain = AppDomain.CreateDomain("license", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(LicenseChecker).Assembly.CodeBase).LocalPath) });
             try
             {
                 var checker = (LicenseChecker)domain.CreateInstanceAndUnwrap(typeof(LicenseChecker).Assembly.FullName, typeof(LicenseChecker).FullName);
