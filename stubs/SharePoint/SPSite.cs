@@ -102,9 +102,10 @@ namespace Microsoft.SharePoint
             return Exists;
         }
 
+        /// <summary>The file's content in memory, as it comes from the content database.</summary>
         public Stream OpenBinaryStream()
         {
-            return File.OpenRead(_path);
+            return new MemoryStream(File.ReadAllBytes(_path));
         }
 
         public Stream OpenBinaryStreamLocked()
