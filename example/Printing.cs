@@ -62,9 +62,9 @@ namespace Example
 
         /// <summary>
         /// Builds the workflow as SharePoint Designer would: the options activities that the
-        /// options ask for, then PrintDocument.
+        /// options ask for, then one PrintDocument for each file.
         /// </summary>
-        private static void Print(string file, Dictionary<string, string> o)
+        private static void Print(List<string> files, Dictionary<string, string> o)
         {
             var context = Context();
             var activities = new List<Activity>();
@@ -90,7 +90,8 @@ namespace Example
                     FontColor = Option(o, "color", "FF808080"),
                     FontStyle = int.Parse(Option(o, "style", "0"))
                 });
-            activities.Add(new PrintDocument { __Context = context, Url = Upload(file), PrinterName = Option(o, "printer", "Default printer") });
+            foreach (string file in files)
+                activities.Add(new PrintDocument { __Context = context, Url = Upload(file), PrinterName = Option(o, "printer", "Default printer") });
 
             Directory.CreateDirectory(PrintingServiceClient.SpoolFolder);
             var before = new HashSet<string>(Directory.GetFiles(PrintingServiceClient.SpoolFolder, "*.txt"));

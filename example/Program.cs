@@ -41,7 +41,7 @@ namespace Example
                 switch (args[0])
                 {
                     case "license": License(words[0], words[1]); break;
-                    case "print": Print(words[0], options); break;
+                    case "print": Print(words, options); break;
                     case "activate": Activate(words[0], words.Count > 1 ? words[1] : "web"); break;
                     case "ocr-tiff": OcrTiff(words[0]); break;
                     case "ocr": Ocr(words[0], words.Count > 1 ? int.Parse(words[1]) : 0); break;

@@ -30,6 +30,17 @@ namespace Tests
             Assert.Contains("Watermark: text \"DRAFT\", rotation Rotate45, opacity 0.3, pages 2-4, font Courier 20 #FF0000FF Italic", output);
             string image = Host.TempFile("logo.png", "12345");
             Assert.Contains("Watermark: image of 5 bytes", Host.Run("print", _document, "--image", image));
+            Assert.Contains("Watermark: text \"DRAFT\"", Host.Run("print", _document, "--text", "DRAFT", "--image", image));
+        }
+
+        [Fact]
+        public void EachPrintDocumentPrintsItsOwnUrl()
+        {
+            string second = Host.TempFile("second.pdf", "%PDF-1.4 second");
+            string output = Host.Run("print", _document, second, "--printer", "P");
+            Assert.Contains("spooled jobs: 2", output);
+            Assert.Contains("Document: http://localhost/report.pdf", output);
+            Assert.Contains("Document: http://localhost/second.pdf", output);
         }
 
         [Fact]
@@ -50,6 +61,7 @@ namespace Tests
         [InlineData("PageRange has invalid format", "--text", "A", "--range", "x")]
         [InlineData("FontSize must be greater than zero", "--text", "A", "--size", "0")]
         [InlineData("FontColor has invalid format.", "--text", "A", "--color", "zz")]
+        [InlineData("FontColor has invalid format.", "--text", "A", "--color", "123456789")]
         [InlineData("Invalid value of FontStyle parameter", "--text", "A", "--style", "3")]
         [InlineData("You must set one of this parameters - Text or ImageUrl", "--text", "")]
         public void InvalidOptionsFaultWithoutPrinting(string message, params string[] options)

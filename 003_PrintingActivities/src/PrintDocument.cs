@@ -58,12 +58,12 @@ namespace PrintingActivities
         }
 
         /// <summary>
-        /// This validates DocumentUrl and not Url. The scan calls it on every printing activity,
-        /// and for a PrintDocument other than the one running this field may not be set.
+        /// This validates Url and not DocumentUrl. The scan calls it on every printing activity,
+        /// and for a PrintDocument other than the one running DocumentUrl may not be set yet.
         /// </summary>
         protected override void ValidateArguments()
         {
-            if (string.IsNullOrEmpty(DocumentUrl))
+            if (string.IsNullOrEmpty(Url))
                 throw new ArgumentException("Document URL is null or empty");
         }
 

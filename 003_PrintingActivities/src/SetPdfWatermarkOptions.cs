@@ -146,8 +146,8 @@ namespace PrintingActivities
 
         /// <summary>
         /// The cases are checked in order. If both Text and ImageUrl are empty the call fails. If
-        /// only ImageUrl is empty the watermark is text. If only Text is empty the watermark is an
-        /// image, and its URL must parse as an absolute Uri.
+        /// Text is set the watermark is text, whether ImageUrl is set or not. If only Text is empty
+        /// the watermark is an image, and its URL must parse as an absolute Uri.
         /// </summary>
         protected override void ValidateArguments()
         {
@@ -156,7 +156,7 @@ namespace PrintingActivities
                 {
                     throw new ArgumentException("You must set one of this parameters - Text or ImageUrl");
                 })
-                .Case(t => string.IsNullOrEmpty(t.Item2)).Invoke(t => () =>
+                .Case(t => !string.IsNullOrEmpty(t.Item1)).Invoke(t => () =>
                 {
                     Arguments.StringArgumentCheck(t.Item1, "Text");
                 })
@@ -199,11 +199,10 @@ namespace PrintingActivities
                 {
                     // FontColor is read as hexadecimal ARGB. For example, "FF0000FF" parses to
                     // -16776961, which is opaque blue. A value with more than 8 digits raises
-                    // OverflowException, and that exception is not turned into an
-                    // ArgumentException here.
+                    // OverflowException, which is turned into the same ArgumentException.
                     Int32.Parse(x, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture);
                 }
-                catch (FormatException)
+                catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
                     throw new ArgumentException("FontColor has invalid format.");
                 }
@@ -268,7 +267,7 @@ namespace PrintingActivities
             // The same rules as in validation decide between text and image, and text takes
             // priority when both are given. The font settings are applied in both cases.
             options.PDFPrintSettings.PDFWatermark = (Tuple.Create(Text, ImageUrl) as Tuple<string, string>).MatchOf<Tuple<string, string>, PDFWatermark>()
-                .Case(t => string.IsNullOrEmpty(t.Item2)).Invoke(_ => PDFWatermark.CreateTextWatermark(Text))
+                .Case(t => !string.IsNullOrEmpty(t.Item1)).Invoke(_ => PDFWatermark.CreateTextWatermark(Text))
                 .Case(t => string.IsNullOrEmpty(t.Item1)).Invoke(_ => PDFWatermark.CreateImageWatermark(getImage(ImageUrl)))
                 .ProcessMatch().Do(w =>
             {
