@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using HarePoint.Activities.Shared;
 using Microsoft.Exchange.WebServices.Data;
@@ -20,7 +19,7 @@ namespace Example
         private static T InExchangeDomain<T>()
         {
             if (_exchangeDomain == null)
-                _exchangeDomain = AppDomain.CreateDomain("exchange", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath) });
+                _exchangeDomain = CreateDomain("exchange");
             return (T)_exchangeDomain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using FenmeBex.CentralAdministration.Activities;
 
 namespace Example
@@ -14,7 +13,7 @@ namespace Example
         {
             var a = (LicenseType)Enum.Parse(typeof(LicenseType), first);
             var b = (LicenseType)Enum.Parse(typeof(LicenseType), second);
-            AppDomain domain = AppDomain.CreateDomain("license", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(LicenseChecker).Assembly.CodeBase).LocalPath) });
+            AppDomain domain = CreateDomain("license");
             try
             {
                 var checker = (LicenseChecker)domain.CreateInstanceAndUnwrap(typeof(LicenseChecker).Assembly.FullName, typeof(LicenseChecker).FullName);

@@ -3,6 +3,7 @@
 // one command a line from standard input, all in this process.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -56,6 +57,12 @@ namespace Example
                 Console.WriteLine("error: {0}: {1}", ex.GetType().Name, ex.Message);
                 return 1;
             }
+        }
+
+        /// <summary>A second application domain over the example's folder.</summary>
+        private static AppDomain CreateDomain(string name)
+        {
+            return AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath) });
         }
 
         private static string Option(Dictionary<string, string> options, string name, string fallback)

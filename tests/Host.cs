@@ -9,6 +9,9 @@ namespace Tests
     /// <summary>Runs one command of the example host and returns what it printed.</summary>
     public static class Host
     {
+        /// <summary>The folder of the built tests, which holds the example and its data.</summary>
+        public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath);
+
         public static string Run(params string[] args)
         {
             var output = new StringWriter();

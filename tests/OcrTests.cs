@@ -85,7 +85,7 @@ namespace Tests
         [Fact]
         public void BitmapReaderSplitsTiffPagesPassesOthersAndRejectsUndecodable()
         {
-            string data = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath), "data", "two-pages.tif");
+            string data = Path.Combine(Host.Folder, "data", "two-pages.tif");
             using (var tiff = File.OpenRead(data))
             {
                 var sizes = BitmapReader.Read(tiff).Select(page =>

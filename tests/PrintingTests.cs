@@ -47,7 +47,7 @@ namespace Tests
         public void ActivationAddsOneAuthorizedType()
         {
             string config = Path.GetTempFileName();
-            File.Copy(Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(Host).Assembly.CodeBase).LocalPath), "web.config"), config, true);
+            File.Copy(Path.Combine(Host.Folder, "web.config"), config, true);
             Host.Run("activate", config);
             Assert.Contains("authorizedType entries for PrintingActivities: 1", Host.Run("activate", config, "webapp"));
         }

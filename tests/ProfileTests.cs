@@ -89,10 +89,9 @@ namespace Tests
         [Fact]
         public void ProfileServiceAbsentIsNoUpmException()
         {
-            string bin = Path.GetDirectoryName(new Uri(typeof(Host).Assembly.CodeBase).LocalPath);
             string folder = Path.Combine(Path.GetTempPath(), "no-upm");
             Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(bin, "*.dll"))
+            foreach (string file in Directory.GetFiles(Host.Folder, "*.dll"))
                 if (!file.EndsWith("Microsoft.Office.Server.UserProfiles.dll"))
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             AppDomain domain = AppDomain.CreateDomain("no-upm", null, new AppDomainSetup { ApplicationBase = folder });

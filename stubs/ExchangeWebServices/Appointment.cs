@@ -122,8 +122,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void CancelMeeting()
         {
-            Service.Calendar.Remove(Stored());
-            Send("Cancellation");
+            Delete(DeleteMode.MoveToDeletedItems, SendCancellationsMode.SendOnlyToAll);
         }
 
         public void Delete(DeleteMode deleteMode, SendCancellationsMode sendCancellationsMode)
