@@ -187,13 +187,15 @@ namespace PrintingActivities
 
         /// <summary>
         /// Walks from the parent of the running activity up to the root and visits every enabled
-        /// printing activity at each level, the running activity included. Each one validates and
+        /// printing activity at each level up to the branch it came from, the running activity
+        /// included; one placed after it has no effect. Each one validates and
         /// then edits the same shared options, so later siblings override earlier ones. Any
         /// validation failure stops the print. Each one gets this activity's DocumentUrl, through
         /// which it fetches default options.
         /// </summary>
         protected void ScanForPrintingOptions()
         {
+            Activity branch = this;
             for (CompositeActivity activity = ExecutionContext.Activity.Parent; activity != null; activity = activity.Parent)
             {
                 foreach (Activity act in (IEnumerable<Activity>)activity.EnabledActivities)
@@ -208,7 +210,10 @@ namespace PrintingActivities
                         pab.DocumentUrl = DocumentUrl;
                         pab.InitPrintOptions(ref PrintingOptions);
                     }
+                    if (act == branch)
+                        break;
                 }
+                branch = activity;
             }
         }
 

@@ -247,7 +247,8 @@ namespace PrintingActivities
                         using (SPWeb web = site.OpenWeb())
                         {
                             SPFile file = web.GetFile(url);
-                            return readBytes(file.OpenBinaryStream());
+                            using (Stream stream = file.OpenBinaryStream())
+                                return readBytes(stream);
                         }
                     }
                 }
@@ -260,8 +261,8 @@ namespace PrintingActivities
                 // Only HTTP and HTTPS URLs are downloaded; any other scheme stops the activity.
                 if (imageUri.Scheme != Uri.UriSchemeHttp && imageUri.Scheme != Uri.UriSchemeHttps)
                     throw new ArgumentException("ImageUrl must be an http or https URL");
-                WebClient wc = new WebClient();
-                return wc.DownloadData(imageUri);
+                using (WebClient wc = new WebClient())
+                    return wc.DownloadData(imageUri);
             });
 
             // The same rules as in validation decide between text and image, and text takes
