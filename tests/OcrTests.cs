@@ -28,9 +28,12 @@ namespace Tests
         [Fact]
         public void OcrImageReadsTheTextOfATiff()
         {
-            string output = Host.Run("ocr-tiff", Render("scan.tif", "INVOICE 2027", ImageFormat.Tiff));
+            string scan = Render("scan.tif", "INVOICE 2027", ImageFormat.Tiff);
+            int tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
+            string output = Host.Run("ocr-tiff", scan);
             Assert.Equal(2, output.Split('\n').Count(l => l.StartsWith("OutputVariable: INVOICE 2027")));
             Assert.Contains("history: WorkflowComment OcrImage: The image was processed successfully.", output);
+            Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
         }
 
         [Theory]
@@ -54,6 +57,8 @@ namespace Tests
             string missing = Path.Combine(Path.GetTempPath(), "gone.tif");
             Assert.Contains("OcrImageCuneiForm: File not found: http://localhost/gone.tif", Host.Run("ocr", missing));
             Assert.Contains("Images of these format are not supported: notes.txt", Host.Run("ocr", Host.TempFile("notes.txt", "plain text")));
+            // Under Mono the proxy cannot open the action's named semaphore and exits at once.
+            Assert.Contains("OcrImageCuneiForm: System.Exception, Cannot start 32-bit proxy.", Host.Run("ocr", Render("proxy.png", "PROXY", ImageFormat.Png)));
             string big = Path.Combine(Path.GetTempPath(), "big.tif");
             using (var stream = File.Create(big))
                 stream.SetLength(150 * 1024 * 1024 + 1);
@@ -90,14 +95,16 @@ namespace Tests
             {
                 var sizes = BitmapReader.Read(tiff).Select(page =>
                 {
-                    page.Position = 0;
                     using (var png = new Bitmap(page))
                         return png.RawFormat.Equals(ImageFormat.Png) + " " + png.Width + "x" + png.Height;
                 }).ToList();
                 Assert.Equal(new[] { "True 40x20", "True 30x10" }, sizes);
             }
             using (var png = File.OpenRead(Render("one.png", "ONE", ImageFormat.Png)))
+            {
                 Assert.Same(png, BitmapReader.Read(png).Single());
+                Assert.Equal(0, png.Position);
+            }
             Assert.ThrowsAny<Exception>(() => BitmapReader.Read(new MemoryStream(new byte[] { 1, 2, 3 })).ToList());
         }
     }

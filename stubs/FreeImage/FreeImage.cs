@@ -35,6 +35,12 @@ namespace FreeImageAPI
         internal static extern IntPtr FreeImage_LoadMultiBitmapFromMemory(FREE_IMAGE_FORMAT format, IntPtr memory, int flags);
 
         [DllImport(Lib)]
+        internal static extern bool FreeImage_CloseMultiBitmap(IntPtr bitmap, int flags);
+
+        [DllImport(Lib)]
+        internal static extern void FreeImage_Unload(IntPtr dib);
+
+        [DllImport(Lib)]
         internal static extern int FreeImage_GetPageCount(IntPtr bitmap);
 
         [DllImport(Lib)]
@@ -90,7 +96,7 @@ namespace FreeImageAPI
     }
 
     /// <summary>An image of one or more frames (pages of a TIFF), read from a stream.</summary>
-    public class FreeImageBitmap
+    public class FreeImageBitmap : IDisposable
     {
         private readonly ImageMemory _memory;
         private readonly IntPtr _multiPage;
@@ -128,6 +134,21 @@ namespace FreeImageAPI
                 FreeImage.FreeImage_UnlockPage(_multiPage, _frame, false);
             _frameIndex = frameIndex;
             _frame = FreeImage.FreeImage_LockPage(_multiPage, frameIndex);
+        }
+
+        /// <summary>Releases the decoded image and the pinned copy of its bytes.</summary>
+        public void Dispose()
+        {
+            if (_multiPage != IntPtr.Zero)
+            {
+                if (_frame != IntPtr.Zero)
+                    FreeImage.FreeImage_UnlockPage(_multiPage, _frame, false);
+                FreeImage.FreeImage_CloseMultiBitmap(_multiPage, 0);
+            }
+            else if (_frame != IntPtr.Zero)
+                FreeImage.FreeImage_Unload(_frame);
+            _frame = IntPtr.Zero;
+            _memory.Dispose();
         }
 
         public void Save(Stream stream, FREE_IMAGE_FORMAT format)

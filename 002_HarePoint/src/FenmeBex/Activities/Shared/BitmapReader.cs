@@ -8,8 +8,8 @@ namespace FenmeBex.Activities.Shared
     public static class BitmapReader
     {
         /// <summary>
-        /// Lazy iterator: nothing runs until enumeration. Each page stream is disposed when the
-        /// caller advances, so consume it before moving on.
+        /// Lazy iterator: nothing runs until enumeration. Each stream is yielded at position 0.
+        /// Each page stream is disposed when the caller advances, so consume it before moving on.
         /// </summary>
         public static IEnumerable<Stream> Read(Stream imageStream)
         {
@@ -31,10 +31,15 @@ namespace FenmeBex.Activities.Shared
                 || (bitmap.RawFormat.Guid != ImageFormat.Tiff.Guid
                 && bitmap.RawFormat.Guid != ImageFormat.Bmp.Guid)))
             {
+                // The Bitmap constructor read the stream, so rewind before handing it on.
+                bitmap.Dispose();
+                imageStream.Position = 0;
                 yield return imageStream;
             }
             else
             {
+                bitmap?.Dispose();
+
                 // Undecodable input with no FreeImage yields no streams.
                 if (!IsFreeImageAvailable())
                 {
@@ -44,15 +49,17 @@ namespace FenmeBex.Activities.Shared
                 // The Bitmap constructor read the stream, so rewind before FreeImage reads it.
                 imageStream.Position = 0;
 
-                FreeImageAPI.FreeImageBitmap freeImageBitmap = new FreeImageAPI.FreeImageBitmap(imageStream);
-
-                for (int i = 0; i < freeImageBitmap.FrameCount; i++)
+                using (FreeImageAPI.FreeImageBitmap freeImageBitmap = new FreeImageAPI.FreeImageBitmap(imageStream))
                 {
-                    freeImageBitmap.SelectActiveFrame(i);
-                    using (MemoryStream frameStream = new MemoryStream())
+                    for (int i = 0; i < freeImageBitmap.FrameCount; i++)
                     {
-                        freeImageBitmap.Save(frameStream, FreeImageAPI.FREE_IMAGE_FORMAT.FIF_PNG);
-                        yield return frameStream;
+                        freeImageBitmap.SelectActiveFrame(i);
+                        using (MemoryStream frameStream = new MemoryStream())
+                        {
+                            freeImageBitmap.Save(frameStream, FreeImageAPI.FREE_IMAGE_FORMAT.FIF_PNG);
+                            frameStream.Position = 0;
+                            yield return frameStream;
+                        }
                     }
                 }
             }

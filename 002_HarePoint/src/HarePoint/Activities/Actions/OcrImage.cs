@@ -102,7 +102,7 @@ namespace HarePoint.Activities.Actions
                         return ActivityExecutionStatus.Faulting;
                     }
 
-                    string tifffilepath = Path.GetTempFileName() + fileExtension;
+                    string tifffilepath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + fileExtension);
                     try
                     {
                         using (Stream stream = file.OpenBinaryStreamLocked())

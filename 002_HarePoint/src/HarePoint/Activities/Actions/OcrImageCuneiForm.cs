@@ -277,6 +277,7 @@ namespace HarePoint.Activities.Actions
                         string hprocfile = Path.GetTempPath() + @"\m" + Guid.NewGuid().ToString("D") + ".exe";
 
                         Process hproc = null;
+                        ChannelFactory<IOcrPuma> factory = null;
                         try
                         {
                             using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("HarePoint.Activities.PumaOcrProxy.exe"))
@@ -294,11 +295,17 @@ namespace HarePoint.Activities.Actions
                                 throw new Exception("Cannot start 32-bit proxy.");
                             }
 
-                            // while server is creating channel, wait for him
-                            sem.WaitOne();
+                            // while server is creating channel, wait for him, unless he exits first
+                            while (!sem.WaitOne(500))
+                            {
+                                if (hproc.HasExited)
+                                {
+                                    throw new Exception("Cannot start 32-bit proxy.");
+                                }
+                            }
                             sem.Release();
 
-                            ChannelFactory<IOcrPuma> factory = new ChannelFactory<IOcrPuma>(
+                            factory = new ChannelFactory<IOcrPuma>(
                                         new NetTcpBinding(SecurityMode.None)
                                             {
                                                 MaxReceivedMessageSize = 157286400L,
@@ -341,6 +348,12 @@ namespace HarePoint.Activities.Actions
                         }
                         finally
                         {
+                            // aborting the factory aborts its channel too
+                            if (factory != null)
+                            {
+                                factory.Abort();
+                            }
+
                             mutex.ReleaseMutex();
                             mutex.Close();
                             sem.Close();

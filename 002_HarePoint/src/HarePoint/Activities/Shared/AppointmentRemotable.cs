@@ -89,7 +89,7 @@ namespace HarePoint.Activities.Shared
             {
                 try
                 {
-                    return (this._appointment as Appointment).Body.Text;
+                    return (this._appointment as Appointment).Body?.Text ?? string.Empty;
                 }
                 catch (Exception ex)
                 {

@@ -108,6 +108,8 @@ namespace HarePoint.Activities.Shared
 			{
 				Microsoft.Office.Server.UserProfiles.UserProfile userProfile = profile.UserProfile;
 				var profileProperty = userProfile.Properties.GetPropertyByName(propertyName);
+				if (profileProperty == null)
+					throw new NoPropertyException(string.Format("Property {0} is not available.", propertyName));
 
 				// Person properties store login names, so the value is resolved to a site user
 				// first; EnsureUser throws if it cannot be resolved.
