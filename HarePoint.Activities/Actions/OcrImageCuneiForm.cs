@@ -153,7 +153,7 @@ namespace HarePoint.Activities.Actions
         {
             get
             {
-                return this.KeepFormatting == 0 ? false : true;
+                return this.KeepFormatting != 0;
             }
         }
 
@@ -161,7 +161,7 @@ namespace HarePoint.Activities.Actions
         {
             get
             {
-                return this.DetectPictures == 0 ? false : true;
+                return this.DetectPictures != 0;
             }
         }
 
@@ -169,7 +169,7 @@ namespace HarePoint.Activities.Actions
         {
             get
             {
-                return this.DetectTables == 0 ? false : true;
+                return this.DetectTables != 0;
             }
         }
 
@@ -216,7 +216,7 @@ namespace HarePoint.Activities.Actions
                         return ActivityExecutionStatus.Faulting;
                     }
 
-                    if (file.Length > 157286400L)
+                    if (file.Length > OcrPumaConstans.MaxFileSize)
                     {
                         this.LogError(string.Format("File size exeeds the limit. Files more than {0} MB are not supported. ", 150) + this.Url);
                         return ActivityExecutionStatus.Faulting;
@@ -308,12 +308,12 @@ namespace HarePoint.Activities.Actions
                             factory = new ChannelFactory<IOcrPuma>(
                                         new NetTcpBinding(SecurityMode.None)
                                             {
-                                                MaxReceivedMessageSize = 157286400L,
+                                                MaxReceivedMessageSize = OcrPumaConstans.MaxFileSize,
                                                 TransferMode = TransferMode.Streamed,
                                                 SendTimeout = OcrPumaConstans.SendTimeout,
                                                 ReaderQuotas = new XmlDictionaryReaderQuotas()
                                                     {
-                                                        MaxStringContentLength = 524288000
+                                                        MaxStringContentLength = OcrPumaConstans.MaxStringLength
                                                     }
                                             },
                                         new EndpointAddress("net.tcp://127.0.0.1/HarePoint/" + serviceName));
@@ -333,14 +333,14 @@ namespace HarePoint.Activities.Actions
                                     monoBitmapStream.Position = 0;
                                 }
                                 string recognized = channel.Recognize(monoBitmapStream);
-                                string exm = channel.GetExceptionMessage();
-                                if (string.IsNullOrEmpty(exm))
+                                string exceptionMessage = channel.GetExceptionMessage();
+                                if (string.IsNullOrEmpty(exceptionMessage))
                                 {
                                     sb.AppendLine(recognized);
                                 }
                                 else
                                 {
-                                    throw new Exception(exm);
+                                    throw new Exception(exceptionMessage);
                                 }
                             }
 
