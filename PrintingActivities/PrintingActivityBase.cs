@@ -198,7 +198,7 @@ namespace PrintingActivities
             Activity branch = this;
             for (CompositeActivity activity = ExecutionContext.Activity.Parent; activity != null; activity = activity.Parent)
             {
-                foreach (Activity act in (IEnumerable<Activity>)activity.EnabledActivities)
+                foreach (Activity act in activity.EnabledActivities)
                 {
                     PrintingActivityBase pab = act as PrintingActivityBase;
                     if (pab != null)
@@ -229,12 +229,12 @@ namespace PrintingActivities
             Activity act = this;
             for (CompositeActivity activity = ExecutionContext.Activity.Parent; activity != null && !result; activity = activity.Parent)
             {
-                foreach (Activity ac in (IEnumerable<Activity>)activity.EnabledActivities)
+                foreach (Activity ac in activity.EnabledActivities)
                 {
                     T op = ac as T;
                     if (op != null)
                     {
-                        options = op as T;
+                        options = op;
                         result = true;
                     }
                     if (ac == act)

@@ -151,7 +151,7 @@ namespace PrintingActivities
         /// </summary>
         protected override void ValidateArguments()
         {
-            (Tuple.Create(Text, ImageUrl) as Tuple<string, string>).MatchOf<Tuple<string, string>, Action>()
+            Tuple.Create(Text, ImageUrl).MatchOf<Tuple<string, string>, Action>()
                 .Case(t => string.IsNullOrEmpty(t.Item1) && string.IsNullOrEmpty(t.Item2)).Invoke(_ => () =>
                 {
                     throw new ArgumentException("You must set one of this parameters - Text or ImageUrl");
@@ -267,7 +267,7 @@ namespace PrintingActivities
 
             // The same rules as in validation decide between text and image, and text takes
             // priority when both are given. The font settings are applied in both cases.
-            options.PDFPrintSettings.PDFWatermark = (Tuple.Create(Text, ImageUrl) as Tuple<string, string>).MatchOf<Tuple<string, string>, PDFWatermark>()
+            options.PDFPrintSettings.PDFWatermark = Tuple.Create(Text, ImageUrl).MatchOf<Tuple<string, string>, PDFWatermark>()
                 .Case(t => !string.IsNullOrEmpty(t.Item1)).Invoke(_ => PDFWatermark.CreateTextWatermark(Text))
                 .Case(t => string.IsNullOrEmpty(t.Item1)).Invoke(_ => PDFWatermark.CreateImageWatermark(getImage(ImageUrl)))
                 .ProcessMatch().Do(w =>
@@ -278,7 +278,7 @@ namespace PrintingActivities
                 w.Opacity = (float)Opacity / 100;
                 w.PageRange = new PageRange(PageRange);
                 w.TextFont.FontName = FontName;
-                w.TextFont.Size = (float)FontSize;
+                w.TextFont.Size = FontSize;
                 w.TextFont.Color = Color.FromArgb(Int32.Parse(FontColor, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture));
                 w.TextFont.FontStyle = (System.Drawing.FontStyle)FontStyle;
             });

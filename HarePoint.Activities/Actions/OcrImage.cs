@@ -109,7 +109,7 @@ namespace HarePoint.Activities.Actions
                         {
                             if (stream.CanSeek)
                             {
-                                FREE_IMAGE_FORMAT fileformat = Shared.ImageActivityBase.GetImageFormat(stream);
+                                FREE_IMAGE_FORMAT fileformat = ImageActivityBase.GetImageFormat(stream);
                                 if (fileformat != FREE_IMAGE_FORMAT.FIF_TIFF)
                                 {
                                     this.LogError("Unsupported file format. TIFF IFilter supports files with extensions .tif/.tiff only.");

@@ -230,7 +230,7 @@ namespace HarePoint.Activities.Shared
             {
                 // A name with "@" replaces the network credential with web credentials; otherwise
                 // the network credential from SecurityUtils is used.
-                ExchangeCredentials nc = (NetworkCredential)SecurityUtils.GetNetworkCredential(Username, Password);
+                ExchangeCredentials nc = SecurityUtils.GetNetworkCredential(Username, Password);
                 if (Username.Contains("@"))
                 {
                     nc = new WebCredentials(Username, Password);

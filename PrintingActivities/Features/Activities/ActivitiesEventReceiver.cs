@@ -29,7 +29,7 @@ namespace PrintingActivities.Features.Activities
                 // string must match the signed assembly exactly.
                 SPWebConfigModification authorizedActivitiesModification = new SPWebConfigModification()
                 {
-                    Name = string.Format("authorizedType[@Assembly='PrintingActivities, Version=1.0.0.0, Culture=neutral, PublicKeyToken=1cb3c7aaf96c040d']"),
+                    Name = "authorizedType[@Assembly='PrintingActivities, Version=1.0.0.0, Culture=neutral, PublicKeyToken=1cb3c7aaf96c040d']",
                     Owner = "HarePoint.Activities",
                     Path = "configuration/System.Workflow.ComponentModel.WorkflowCompiler/authorizedTypes/targetFx",
                     Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
